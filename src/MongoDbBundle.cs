@@ -5,7 +5,6 @@ using System.Text.Json;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using TorroZo.Restme.Abstractions;
-using TorroZo.Restme.Query;
 
 namespace TorroZo.Restme.MongoDb;
 
@@ -15,12 +14,12 @@ public abstract record MongoDbBundleMember
 }
 
 /// <summary>
-/// A guard entry carries one record in a grouped write. Its role is always Guard.
+/// A guard entry carries one record in a grouped write. Its role is always GuardFirstWrite.
 /// </summary>
 public sealed record MongoDbBundleGuardMember<TRecord>(TRecord Record)
     : MongoDbBundleMember
     where TRecord : BaseEntity
 {
     public override MongoDbBundleMemberRole Role =>
-        MongoDbBundleMemberRole.Guard;
+        MongoDbBundleMemberRole.GuardFirstWrite;
 }

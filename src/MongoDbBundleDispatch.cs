@@ -221,7 +221,7 @@ internal sealed class MongoDbBundleDispatch : IMongoDbBundleDispatch
                 scope.Session,
                 new BsonDocumentFilterDefinition<T>(filter),
                 replacement,
-                null,
+                (ReplaceOptions)null,
                 cancellationToken)
             .ConfigureAwait(false);
         return ClassifyReplaceResult(result);

@@ -92,7 +92,7 @@ internal static class MongoDbDurableBundleExecutor
             // Failures the map classifies as cancellation are rethrown unchanged. Any other start
             // failure becomes ProviderFailure and carries no driver text.
             if (MongoDbDriverFailureMap.ClassifySessionStart(cause) ==
-                MongoDbSessionStartFailureClass.Cancellation)
+                MongoDbDriverFailureClass.PreDispatchCancellation)
             {
                 throw;
             }
@@ -117,10 +117,10 @@ internal static class MongoDbDurableBundleExecutor
              result.Status == MongoDbBundleOutcomeStatus.Unknown))
         {
             result = new MongoDbBundleResult(
-                status: MongoDbBundleOutcomeStatus.Unknown,
-                failedMember: result.FailedMember,
-                surface: surface,
-                reason: result.Reason is null
+                Status: MongoDbBundleOutcomeStatus.Unknown,
+                FailedMember: result.FailedMember,
+                Surface: surface,
+                Reason: result.Reason is null
                     ? finalUncertaintyReason
                     : result.Reason + " " + finalUncertaintyReason);
         }
@@ -187,10 +187,10 @@ internal static class MongoDbDurableBundleExecutor
                     default:
                         var cleanupAcknowledged = await TryAbortAsync(scope, cancellationToken).ConfigureAwait(false);
                         return new MongoDbBundleResult(
-                            status: MongoDbBundleOutcomeStatus.Unknown,
-                            failedMember: new MongoDbBundleMemberRef(index, member.Role),
-                            surface: surface,
-                            reason: cleanupAcknowledged ? ReasonMemberUnknown : ReasonMemberUnknown + " " + ReasonCleanupUncertain);
+                            Status: MongoDbBundleOutcomeStatus.Unknown,
+                            FailedMember: new MongoDbBundleMemberRef(index, member.Role),
+                            Surface: surface,
+                            Reason: cleanupAcknowledged ? ReasonMemberUnknown : ReasonMemberUnknown + " " + ReasonCleanupUncertain);
                 }
             }
             catch (System.ArgumentException)
@@ -209,10 +209,10 @@ internal static class MongoDbDurableBundleExecutor
                     ? "Member write was rejected by the provider."
                     : ReasonMemberUnknown;
                 return new MongoDbBundleResult(
-                    status: MongoDbBundleOutcomeStatus.Unknown,
-                    failedMember: new MongoDbBundleMemberRef(index, member.Role),
-                    surface: surface,
-                    reason: cleanupAcknowledged ? reason : reason + " " + ReasonCleanupUncertain);
+                    Status: MongoDbBundleOutcomeStatus.Unknown,
+                    FailedMember: new MongoDbBundleMemberRef(index, member.Role),
+                    Surface: surface,
+                    Reason: cleanupAcknowledged ? reason : reason + " " + ReasonCleanupUncertain);
             }
         }
 
@@ -222,18 +222,18 @@ internal static class MongoDbDurableBundleExecutor
             // because the commit may have taken effect on the server.
             await scope.CommitAsync(cancellationToken).ConfigureAwait(false);
             return new MongoDbBundleResult(
-                status: MongoDbBundleOutcomeStatus.Confirmed,
-                failedMember: null,
-                surface: surface,
-                reason: null);
+                Status: MongoDbBundleOutcomeStatus.Confirmed,
+                FailedMember: null,
+                Surface: surface,
+                Reason: null);
         }
         catch (System.Exception)
         {
             return new MongoDbBundleResult(
-                status: MongoDbBundleOutcomeStatus.Unknown,
-                failedMember: null,
-                surface: surface,
-                reason: ReasonCommitUnknown);
+                Status: MongoDbBundleOutcomeStatus.Unknown,
+                FailedMember: null,
+                Surface: surface,
+                Reason: ReasonCommitUnknown);
         }
     }
 
@@ -252,10 +252,10 @@ internal static class MongoDbDurableBundleExecutor
         var cleanupAcknowledged = await TryAbortAsync(scope, cancellationToken).ConfigureAwait(false);
         if (!cleanupAcknowledged) { reason = reason + " " + ReasonCleanupUncertain; }
         return new MongoDbBundleResult(
-            status: cleanupAcknowledged ? MongoDbBundleOutcomeStatus.Conflict : MongoDbBundleOutcomeStatus.Unknown,
-            failedMember: new MongoDbBundleMemberRef(index, role),
-            surface: surface,
-            reason: reason);
+            Status: cleanupAcknowledged ? MongoDbBundleOutcomeStatus.Conflict : MongoDbBundleOutcomeStatus.Unknown,
+            FailedMember: new MongoDbBundleMemberRef(index, role),
+            Surface: surface,
+            Reason: reason);
     }
 
     /// <summary>

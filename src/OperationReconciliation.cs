@@ -102,14 +102,14 @@ internal sealed class MongoDbReconciliationOperations
             CancellationToken cancellationToken)
     {
         var identifier = MongoDbReconciliationIdentifier.From(operationId);
-        // Matching requires Pending, so only the first concluding call updates the record. Later
+        // Matching requires PendingEffect, so only the first concluding call updates the record. Later
         // calls, and calls for a missing record, both return null.
         var filter = Builders<MongoDbReconciliationRecord>.Filter.And(
             Builders<MongoDbReconciliationRecord>.Filter
                 .Eq(record => record.Id, identifier),
             Builders<MongoDbReconciliationRecord>.Filter.Eq(
                 record => record.ObservationStatus,
-                (int)MongoDbReconciliationStatus.Pending));
+                (int)MongoDbReconciliationStatus.PendingEffect));
         // CurrentDate stamps ConcludedAt with server time, not the client clock.
         var update = Builders<MongoDbReconciliationRecord>.Update
             .Set(
