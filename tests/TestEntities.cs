@@ -60,3 +60,6 @@ public sealed class Note : BaseEntity
 {
     public string Topic { get; set; }
 }
+
+[DbCollection("seals")]
+public sealed class Seal : BaseEntity;
