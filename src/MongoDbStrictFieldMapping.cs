@@ -601,7 +601,7 @@ namespace TorroZo.Restme.MongoDb
         /// DeclaredOnly avoids the ambiguity that a derived property hiding a base one with 'new'
         /// would cause in a single lookup.
         /// </summary>
-        private static PropertyInfo GetInstanceProperty(System.Type entityType, string memberName)
+        internal static PropertyInfo GetInstanceProperty(System.Type entityType, string memberName)
         {
             for (var current = entityType; current != null && current != typeof(object); current = current.BaseType)
             {

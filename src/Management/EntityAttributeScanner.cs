@@ -26,7 +26,7 @@ internal static class EntityAttributeScanner
     /// </summary>
     internal static string MapPropertyNameToDbField(Type entityType, string propertyName)
     {
-        var property = FindProperty(entityType, propertyName);
+        var property = MongoDbStrictFieldMapping.GetInstanceProperty(entityType, propertyName);
         if (property?.GetCustomAttribute<DbIdAttribute>() != null)
             return "_id";
         var fieldName = property?.GetCustomAttribute<DbFieldAttribute>()?.FieldName;
@@ -55,16 +55,4 @@ internal static class EntityAttributeScanner
 
     private static List<DbIndexField> MapFields(Type entityType, IEnumerable<string> fields) =>
         fields.Select(field => new DbIndexField(MapPropertyNameToDbField(entityType, field))).ToList();
-
-    /// <summary>Most derived declaration first, so a re-declared member hides the base one.</summary>
-    private static PropertyInfo FindProperty(Type entityType, string propertyName)
-    {
-        for (var current = entityType; current != null && current != typeof(object); current = current.BaseType)
-        {
-            var property = current.GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
-            if (property != null)
-                return property;
-        }
-        return null;
-    }
 }

@@ -33,6 +33,7 @@ function plain(value) {
 }
 
 const copy = (doc) => BSON.deserialize(BSON.serialize(doc), decodeOptions);
+const txnKey = (body) => `${Buffer.from(body.lsid.id.buffer).toString("hex")}:${body.txnNumber}`;
 const idKey = (id) => Buffer.from(BSON.serialize({ id })).toString("hex");
 const matches = (filter) => { const query = new Query(plain(filter || {})); return (doc) => query.test(plain(doc)); };
 
@@ -42,7 +43,7 @@ function collectionOf(body, ns) {
     if (!data.has(ns)) data.set(ns, []);
     return { docs: data.get(ns), set: (docs) => data.set(ns, docs) };
   }
-  const key = `${Buffer.from(body.lsid.id.buffer).toString("hex")}:${body.txnNumber}`;
+  const key = txnKey(body);
   if (body.startTransaction) transactions.set(key, new Map());
   const txn = transactions.get(key);
   if (!txn) throw new CommandError(251, "NoSuchTransaction", "Transaction is not active.");
@@ -123,7 +124,7 @@ const commands = {
     return { lastErrorObject: { n: 1, updatedExisting: true }, value: body.new ? docs[index] : before, ok: 1 };
   },
   commitTransaction(body) {
-    const key = `${Buffer.from(body.lsid.id.buffer).toString("hex")}:${body.txnNumber}`;
+    const key = txnKey(body);
     const txn = transactions.get(key);
     if (!txn) throw new CommandError(251, "NoSuchTransaction", "Transaction is not active.");
     transactions.delete(key);
@@ -131,7 +132,7 @@ const commands = {
     return { ok: 1 };
   },
   abortTransaction(body) {
-    const key = `${Buffer.from(body.lsid.id.buffer).toString("hex")}:${body.txnNumber}`;
+    const key = txnKey(body);
     if (!transactions.delete(key)) throw new CommandError(251, "NoSuchTransaction", "Transaction is not active.");
     return { ok: 1 };
   },
