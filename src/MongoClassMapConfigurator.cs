@@ -12,17 +12,17 @@ namespace TorroZo.Restme.MongoDb;
 /// </summary>
 internal static class MongoClassMapConfigurator
 {
+    private static readonly RestmeShadowSerializationProvider ShadowProvider = new();
+
     private static readonly Lazy<bool> Configured = new(() =>
     {
-        BsonSerializer.RegisterSerializationProvider(new RestmeShadowSerializationProvider());
+        BsonSerializer.RegisterSerializationProvider(ShadowProvider);
         ConventionRegistry.Register(
             "TorroZo.Restme.MongoDb",
             new ConventionPack { new RestmeDbAttributeConvention() },
             type => typeof(BaseEntity).IsAssignableFrom(type));
         return true;
     });
-
-    private static readonly RestmeShadowSerializationProvider ShadowProvider = new();
 
     public static void ConfigureClassMappings() => _ = Configured.Value;
 
