@@ -52,13 +52,23 @@ sealed class MongoDbAtomicCollectionOperations<T> : IMongoDbAtomicCollectionOper
         }
         catch (MongoWriteConcernException)
         {
-            // This handler must stay ahead of the MongoException handler. A write-concern error
-            // means the server may hold the write without the requested acknowledgement.
+            // A write-concern error means the server may hold the write without the requested
+            // acknowledgement.
             throw new MongoDbWriteException(MongoDbWriteFailure.OutcomeUnknown);
+        }
+        catch (MongoWriteException exception) when (
+            exception.WriteError is not null &&
+            exception.WriteConcernError is null)
+        {
+            // The server rejected the write and no write-concern error came with it, so nothing
+            // was applied.
+            throw new MongoDbWriteException(MongoDbWriteFailure.ProviderFailure);
         }
         catch (MongoException)
         {
-            throw new MongoDbWriteException(MongoDbWriteFailure.ProviderFailure);
+            // Any other driver error, such as a connection lost after the insert was sent, leaves
+            // the outcome unknown.
+            throw new MongoDbWriteException(MongoDbWriteFailure.OutcomeUnknown);
         }
     }
 
@@ -88,9 +98,15 @@ sealed class MongoDbAtomicCollectionOperations<T> : IMongoDbAtomicCollectionOper
             {
                 throw new MongoDbWriteException(MongoDbWriteFailure.OutcomeUnknown);
             }
-            catch (MongoException)
+            catch (MongoWriteException exception) when (
+                exception.WriteError is not null &&
+                exception.WriteConcernError is null)
             {
                 throw new MongoDbWriteException(MongoDbWriteFailure.ProviderFailure);
+            }
+            catch (MongoException)
+            {
+                throw new MongoDbWriteException(MongoDbWriteFailure.OutcomeUnknown);
             }
         }
     }

@@ -83,7 +83,8 @@ namespace TorroZo.Restme.MongoDb
 
         /// <summary>
         /// Matching is exact and ordinal. No match or a non-document serializer returns null, and
-        /// more than one persisted property with that element name throws.
+        /// more than one persisted property with that element name throws. The same name declared at
+        /// two inheritance levels counts once, as the most derived one.
         /// </summary>
         private static PropertyInfo FindPropertyBySerializedName(System.Type entityType, string exactElementName, MongoDB.Bson.Serialization.IBsonSerializer serializer)
         {
@@ -94,7 +95,8 @@ namespace TorroZo.Restme.MongoDb
                 if (property.GetCustomAttribute<DbFieldIgnore>() != null) continue;
                 var fieldAttribute = property.GetCustomAttribute<DbFieldAttribute>();
                 if (fieldAttribute?.Ignore == true || !documentSerializer.TryGetMemberSerializationInfo(property.Name, out var info)
-                    || !string.Equals(info.ElementName, exactElementName, StringComparison.Ordinal))
+                    || !string.Equals(info.ElementName, exactElementName, StringComparison.Ordinal)
+                    || matches.Exists(match => match.Name == property.Name))
                     continue;
                 matches.Add(property);
             }

@@ -32,8 +32,11 @@ public class RestmeShadowSerializationProvider : IBsonSerializationProvider
 
     private static bool HasShadowedStatus(Type type)
     {
-        // DeclaredOnly matches only a Status that T itself declares, not one it inherits.
-        return type.GetProperty("Status", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) != null;
+        // A Status re-declared by T or by any class between T and BaseEntity counts.
+        for (; type != typeof(BaseEntity); type = type.BaseType)
+            if (type.GetProperty("Status", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) != null)
+                return true;
+        return false;
     }
 }
 

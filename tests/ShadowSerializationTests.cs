@@ -25,4 +25,13 @@ public class ShadowSerializationTests
         Assert.False(stored.Contains("status"));
         Assert.Equal("lost", BsonSerializer.Deserialize<Parcel>(stored).Status);
     }
+
+    [Fact]
+    public void Status_redeclared_by_a_base_class_is_stored_under_that_class_name()
+    {
+        var stored = new Freight { Id = "f1", Region = "eu", Status = "held" }.ToBsonDocument();
+
+        Assert.Equal(BsonDocument.Parse("{ _id: 'f1', region: 'eu', consignment_status: 'held' }"), stored);
+        Assert.Equal("held", BsonSerializer.Deserialize<Freight>(stored).Status);
+    }
 }

@@ -16,6 +16,7 @@ public class StrictFieldMappingTests
         Assert.Equal("_id", MongoDbStrictFieldMapping.ResolveElementName(typeof(Order), "Id"));
         Assert.Equal("region", MongoDbStrictFieldMapping.ResolveElementName(typeof(Order), "Region"));
         Assert.Equal("shipment_status", MongoDbStrictFieldMapping.ResolveElementName(typeof(Shipment), "Status"));
+        Assert.Equal("shipment_status", MongoDbStrictFieldMapping.ResolveElementName(typeof(Shipment), "shipment_status"));
     }
 
     [Fact]

@@ -35,6 +35,15 @@ public sealed class Parcel : BaseEntity
     public new string Status { get; set; }
 }
 
+/// <summary>Re-declares Status for the classes below it.</summary>
+public class Consignment : BaseEntity
+{
+    public new string Status { get; set; }
+}
+
+/// <summary>Inherits the re-declared Status without declaring its own.</summary>
+public sealed class Freight : Consignment;
+
 /// <summary>"Code" is the CLR name of one member and the stored name of another.</summary>
 public sealed class Swapped : BaseEntity
 {
