@@ -33,10 +33,7 @@ public class RestmeShadowSerializationProvider : IBsonSerializationProvider
     private static bool HasShadowedStatus(Type type)
     {
         // A Status re-declared by T or by any class between T and BaseEntity counts.
-        for (; type != typeof(BaseEntity); type = type.BaseType)
-            if (type.GetProperty("Status", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) != null)
-                return true;
-        return false;
+        return MongoDbStrictFieldMapping.GetInstanceProperty(type, "Status").DeclaringType != typeof(BaseEntity);
     }
 }
 
