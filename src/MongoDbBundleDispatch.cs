@@ -180,10 +180,10 @@ internal sealed class MongoDbBundleDispatch : IMongoDbBundleDispatch
                     cas.ExpectedVersion,
                     cas.Condition,
                     serializer);
-                filter = plan.Item1;
+                filter = plan.Filter;
                 // The stored document is the plan's prepared document, not cas.Record as passed
                 // in.
-                replacement = BsonSerializer.Deserialize<T>(plan.Item2);
+                replacement = BsonSerializer.Deserialize<T>(plan.Replacement);
                 break;
             }
             case MongoDbBundleEffectMember<T> effect:

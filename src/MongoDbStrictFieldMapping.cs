@@ -446,7 +446,7 @@ namespace TorroZo.Restme.MongoDb
         {
             ArgumentNullException.ThrowIfNull(update);
             var document = new MongoDB.Bson.BsonDocument();
-            foreach (var (operatorName, operando) in update)
+            foreach (var (operatorName, operand) in update)
             {
                 if (!operatorName.StartsWith('$'))
                     throw new MongoDbStrictMappingException(MongoDbStrictMappingFailure.UnresolvedName,
@@ -456,7 +456,7 @@ namespace TorroZo.Restme.MongoDb
                     throw new MongoDbStrictMappingException(MongoDbStrictMappingFailure.InconsistentMapping,
                         $"Update operator '{operatorName}' is not allowed by the strict path.");
 
-                if (operando is not Dictionary<string, object> fields || fields.Count == 0)
+                if (operand is not Dictionary<string, object> fields || fields.Count == 0)
                     throw new MongoDbStrictMappingException(MongoDbStrictMappingFailure.InconsistentMapping,
                         $"Operator '{operatorName}' must receive a field map.");
 
@@ -476,12 +476,12 @@ namespace TorroZo.Restme.MongoDb
                     // element names.
                     if (operatorName == "$rename")
                     {
-                        if (value is not string sourcePropertyName)
+                        if (value is not string targetPropertyName)
                             throw new MongoDbStrictMappingException(MongoDbStrictMappingFailure.InconsistentMapping,
                                 "Operator '$rename' target must be a mapped member name.");
-                        var sourceName = resolve(sourcePropertyName);
-                        names?.Add(sourceName);
-                        converted = new MongoDB.Bson.BsonString(sourceName);
+                        var targetName = resolve(targetPropertyName);
+                        names?.Add(targetName);
+                        converted = new MongoDB.Bson.BsonString(targetName);
                     }
                     else
                     {

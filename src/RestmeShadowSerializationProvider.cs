@@ -76,8 +76,8 @@ public sealed class ShadowedStatusSerializer<T> : IBsonSerializer<T>, IBsonDocum
             var statusMap = classMap.GetMemberMap("Status");
             if (statusMap != null)
             {
-                var rootStatusProperty = classType.GetProperty("Status", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                var statusField = rootStatusProperty?.GetCustomAttribute<DbFieldAttribute>();
+                var declaredStatusProperty = classType.GetProperty("Status", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                var statusField = declaredStatusProperty?.GetCustomAttribute<DbFieldAttribute>();
                 // Without a field name on the attribute, class "Order" gives the element name
                 // "order_status".
                 var shadowElementName = !string.IsNullOrEmpty(statusField?.FieldName) ? statusField.FieldName : $"{classType.Name.ToLowerInvariant()}_status";
