@@ -90,10 +90,9 @@ static class MongoDbAtomicWrite
         // narrow the match.
         if (condition is not null)
         {
-            var rendererResult = new ExpressionFilterDefinition<T>(condition)
+            predicates.Add(new ExpressionFilterDefinition<T>(condition)
                 .Render(new RenderArgs<T>(serializer,
-                    BsonSerializer.SerializerRegistry));
-            predicates.Add(rendererResult);
+                    BsonSerializer.SerializerRegistry)));
         }
 
         return (new BsonDocument("$and", predicates), rendered);

@@ -86,10 +86,9 @@ namespace TorroZo.Restme.MongoDb
             // stored names such as "_id", not C# property names. Values must be types
             // BsonTypeMapper can convert, or construction throws. An empty dictionary matches
             // every document.
-            var f = new BsonDocument(filter);
             // No sort is applied, so when several documents match, which one is returned is
             // unspecified; no match yields null.
-            return await collection.Find(f).FirstOrDefaultAsync(cancellationToken);
+            return await collection.Find(new BsonDocument(filter)).FirstOrDefaultAsync(cancellationToken);
         }
 
         /// <summary>
@@ -103,9 +102,8 @@ namespace TorroZo.Restme.MongoDb
         public static async Task<List<TEntity>> FindManyAsync<TEntity>(this IMongoCollection<TEntity> collection, Dictionary<string,object> filter, 
             CancellationToken cancellationToken = default) where TEntity : class
         {
-            var f = new BsonDocument(filter);
             // All matches are buffered in memory; an empty filter loads the whole collection.
-            return await (await collection.FindAsync(f, cancellationToken: cancellationToken)).ToListAsync(cancellationToken);
+            return await (await collection.FindAsync(new BsonDocument(filter), cancellationToken: cancellationToken)).ToListAsync(cancellationToken);
         }
 
         /// <summary>
